@@ -1,0 +1,9 @@
+namespace TorteLin
+{
+    public class Conf
+    {
+        public Conf()
+        {
+        }
+    }
+}
