@@ -1,4 +1,4 @@
-using PELRATIA.Common.Logger;
+using BKA.Common.Logger;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;

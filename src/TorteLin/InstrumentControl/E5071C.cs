@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using System.Threading;
 using VisaInterface;
-using PELRATIA.Common.Logger;
+using BKA.Common.Logger;
 
 namespace TorteLin
 {

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PELRATIA.Common.Logger;
+using BKA.Common.Logger;
 
 namespace TorteLin.UI
 {
