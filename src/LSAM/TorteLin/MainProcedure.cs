@@ -72,6 +72,9 @@ namespace TorteLin
             short delay = 0;
             string error = string.Empty;
 
+            PauseEvent.Set();
+            StopEvent.Reset();
+
             dutControl.Connect(dutPort, DUTBaudrate, ref error);
             if (!this.WriteControlPacket(port, delay, powerMode))
             {
@@ -427,6 +430,9 @@ namespace TorteLin
 
         public void MeasurePhase(string naResourceName, string DUTPort, Role selectedRole, int aveCount, int delay)
         {
+            PauseEvent.Set();
+            StopEvent.Reset();
+
             Thread measureThread = new Thread(() => MeasurePhaseProc(naResourceName, DUTPort, selectedRole, aveCount, delay));
             measureThread.SetApartmentState(ApartmentState.STA);
             measureThread.Start();
