@@ -81,6 +81,7 @@ namespace VisaInterface
             if (status < 0)
             {
                 Logger.Instance.Error(string.Format("VISA open {0} failed! status 0x{1:X8}", resourceName, status));
+                this.Disconnect();
                 return false;
             }
 

@@ -35,6 +35,7 @@ static char sParameter[8] = "S11";
 static double markerFrequency = 300e3;
 static char response[MAX_POINTS * 2 * 20 + 2];
 static size_t responseLength = 0;
+static const char *error = "+0,\"No error\"";
 
 /* phase in degrees of the simulated path at a frequency: delay 1 ns per first digit of Snm */
 static double Phase(double frequency)
@@ -64,7 +65,11 @@ static void Execute(char *command)
 
     if (!strcasecmp(command, "SENS1:FREQ:STAR") && argument) startFrequency = atof(argument);
     else if (!strcasecmp(command, "SENS1:FREQ:STOP") && argument) stopFrequency = atof(argument);
-    else if (!strcasecmp(command, "SENS1:SWE:POIN") && argument && atoi(argument) >= 2 && atoi(argument) <= MAX_POINTS) points = atoi(argument);
+    else if (!strcasecmp(command, "SENS1:SWE:POIN") && argument)
+    {
+        if (atoi(argument) >= 2 && atoi(argument) <= MAX_POINTS) points = atoi(argument);
+        else error = "-222,\"Data out of range\"";
+    }
     else if ((!strcasecmp(command, "CALC1:PAR:DEF") || !strcasecmp(command, "calc:par1:def")) && argument && strlen(argument) == 3)
         strcpy(sParameter, argument);
     else if (!strcasecmp(command, "calc:mark1:x") && argument) markerFrequency = atof(argument);
@@ -85,7 +90,11 @@ static void Execute(char *command)
             Append(",%+.11E", 0.0);
         }
     }
-    else if (!strcasecmp(command, "SYST:ERR?")) responseLength = sprintf(response, "+0,\"No error\"");
+    else if (!strcasecmp(command, "SYST:ERR?"))
+    {
+        responseLength = sprintf(response, "%s", error);
+        error = "+0,\"No error\"";
+    }
     else if (!strcasecmp(command, "*OPC?")) responseLength = sprintf(response, "1");
     else return;
 

@@ -28,16 +28,18 @@ namespace TorteLin.Tests
         }
 
         [Fact]
-        public void FrequencyListFollowsTheSweepSet()
+        public void FrequencyListFollowsTheSweepSetAndTheAnalyzerReportsARefusedSweep()
         {
             Assert.True(this.analyzer.Connect(Resource, 1000, false));
-            this.analyzer.SetAnalyzer(3.004e9, 3.396e9, 50, 3);
+            Assert.False(this.analyzer.SetAnalyzer(3.004e9, 3.396e9, 1, 3));
+            Assert.True(this.analyzer.SetAnalyzer(3.004e9, 3.396e9, 50, 3));
 
             double[] frequencies = this.analyzer.GetFrequencyList();
 
             Assert.Equal(50, frequencies.Length);
             Assert.Equal(3.004e9, frequencies.First());
             Assert.Equal(3.396e9, frequencies.Last());
+            Assert.Equal(3e9, this.analyzer.GetFrequencyList(true).First(), 3);
         }
 
         [Fact]

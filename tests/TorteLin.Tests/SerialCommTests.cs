@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
+using System.Threading.Tasks;
 using TorteLin;
 using Xunit;
 
@@ -62,12 +63,34 @@ namespace TorteLin.Tests
         }
 
         [Fact]
-        public void ConnectToAMissingPortFailsWithTheError()
+        public void FrameIsCutFromItsStartByteAndAFrameWithoutEndTimesOut()
+        {
+            byte[] frame = new byte[60];
+            frame[0] = 0x7E; frame[1] = 0xEF; frame[59] = 0xFE;
+            this.dut.Write(new byte[] { 0x11, 0x22 }, 0, 2);
+            this.dut.Write(frame, 0, frame.Length);
+
+            byte[] received = new byte[100];
+            string error = string.Empty;
+            Assert.Equal(60, this.comm.ReceiveETX(received, 100, ref error));
+            Assert.Equal(frame, received[..60]);
+
+            this.dut.Write(frame, 0, 30);
+            Task<int> unfinished = Task.Run(() => { string timeout = string.Empty; return this.comm.ReceiveETX(new byte[100], 100, ref timeout); });
+            Assert.True(unfinished.Wait(5000));
+            Assert.Equal(-1, unfinished.Result);
+        }
+
+        [Fact]
+        public void ConnectToAMissingPortFailsWithTheErrorAndNothingIsSent()
         {
             string error = string.Empty;
+            SerialComm missing = new SerialComm();
 
-            Assert.False(new SerialComm().Connect(Path.Combine(this.folder, "none"), 921600, ref error));
+            Assert.False(missing.Connect(Path.Combine(this.folder, "none"), 921600, ref error));
             Assert.NotEmpty(error);
+            Assert.False(missing.Send(new byte[] { 0x7E }, 1));
+            Assert.False(this.comm.Connect(Path.Combine(this.folder, "none"), 921600, ref error));
         }
     }
 }

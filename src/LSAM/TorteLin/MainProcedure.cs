@@ -127,7 +127,7 @@ namespace TorteLin
                     }
 
                     mainWindow.reportPanel.AddRedundancyCalData(redundancyCalTable);
-                    bReadPass = bReadPass && true;
+                    bReadPass = bReadPass || (role & Role.Main) != Role.Main;
                 }
             }
             return bReadPass;
@@ -514,10 +514,14 @@ namespace TorteLin
 
                         double[] serialPhase;
                         serialPhase = e5071C.MeasurePhase(points, aveCount);
+                        if (serialPhase.Length < points)
+                            break;
                         measuredMainPhase[path][freq - 1] = serialPhase[freq - 1];
                         Logger.Instance.Info(string.Format("f {0} 's phase {1}", freq, measuredMainPhase[path][freq - 1]));
                         System.Threading.Thread.Sleep(200);
                         serialPhase = e5071C.MeasurePhase(points, aveCount);
+                        if (serialPhase.Length < points)
+                            break;
                         measuredMainPhase[path][freq - 1] = serialPhase[freq - 1];
                         Logger.Instance.Info(string.Format("f {0} 's phase {1}", freq, measuredMainPhase[path][freq - 1]));
                     }
@@ -552,10 +556,14 @@ namespace TorteLin
 
                         double[] serialPhase;
                         serialPhase = e5071C.MeasurePhase(points, aveCount);
+                        if (serialPhase.Length < points)
+                            break;
                         measuredRedunPhase[path][freq - 1] = serialPhase[freq - 1];
                         Logger.Instance.Info(string.Format("f {0} 's phase {1}", freq, measuredRedunPhase[path][freq - 1]));
                         System.Threading.Thread.Sleep(200);
                         serialPhase = e5071C.MeasurePhase(points, aveCount);
+                        if (serialPhase.Length < points)
+                            break;
                         measuredRedunPhase[path][freq - 1] = serialPhase[freq - 1];
                         Logger.Instance.Info(string.Format("f {0} 's phase {1}", freq, measuredRedunPhase[path][freq - 1]));
                     }

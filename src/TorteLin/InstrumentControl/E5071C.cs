@@ -91,7 +91,7 @@ namespace TorteLin
 
             _connection.Query("SYST:ERR?", ref res, true, 1024 * 10);
 
-            if (res != "0")
+            if (!int.TryParse(res.Split(',')[0], out int error) || error != 0)
             {
                 return false;
             }
@@ -240,7 +240,7 @@ namespace TorteLin
                 List<double> dlist = new List<double>();
                 foreach (string strLine in strList)
                 {
-                    dlist.Add(double.Parse(strLine) / 1000000000.0);
+                    dlist.Add(double.Parse(strLine));
                 }
                 return dlist.ToArray();
             }

@@ -11,7 +11,7 @@ namespace TorteLin
     {
         public bool Connect(string commPort, int baudrate, ref string error, int timeout = 1000)
         {
-            if (serialPort.IsOpen == true)
+            if (serialPort.IsOpen == true && serialPort.PortName == commPort)
             {
                 return true;
             }
@@ -130,6 +130,9 @@ namespace TorteLin
         {
             int cnt = 0;
 
+            if (serialPort.IsOpen == false)
+                return false;
+
             serialPort.Write(cmd);
             BKA.Common.Logger.Logger.Instance.Debug(cmd);
 
@@ -170,7 +173,7 @@ namespace TorteLin
             return false;
         }
 
-        public void Send(byte[] buffer, int toSendLength)
+        public bool Send(byte[] buffer, int toSendLength)
         {
             try
             {
@@ -179,8 +182,12 @@ namespace TorteLin
             }
             catch (Exception e)
             {
+                BKA.Common.Logger.Logger.Instance.Debug("[SERIAL SEND ERROR] " + e.Message);
 
+                return false;
             }
+
+            return true;
         }
 
         public int ReceiveETX(byte[] recv, int numBytes, ref string error)
@@ -188,7 +195,7 @@ namespace TorteLin
             byte[] read = new byte[numBytes];
             int readCnt = 0;
             int qpos = 0;
-
+            DateTime deadline = DateTime.Now.AddMilliseconds(Timeout);
 
             while (true)
             {
@@ -203,10 +210,15 @@ namespace TorteLin
 
                         else if (read[readCnt] == 0xFE) // ETX
                         {
+                            readCnt -= qpos;
                             Array.Copy(read, qpos, recv, 0, readCnt + 1);
                             break;
                         }
                         readCnt++;
+                    }
+                    else if (DateTime.Now > deadline)
+                    {
+                        throw new TimeoutException();
                     }
                 }
                 catch (TimeoutException toe)
@@ -250,7 +262,7 @@ namespace TorteLin
 
             while (true)
             {
-                if (countSpentWhileWaitingForReceive > serialPort.ReadTimeout)
+                if (countSpentWhileWaitingForReceive * 10 > serialPort.ReadTimeout)
                 {
                     readChar = -1;
                     break;

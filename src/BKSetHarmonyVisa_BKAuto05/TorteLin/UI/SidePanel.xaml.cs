@@ -28,16 +28,10 @@ namespace TorteLin.UI
             string time = System.DateTime.Now.ToString("yy") + System.DateTime.Now.Month.ToString("X");
             this.txtDutName.Text = time;
 
-            this.LoadConfig();
-
-            if ((this.config.role & 0x1) == 0x1)
+            if (this.LoadConfig())
             {
-                this.chkMain.IsChecked = true;
-            }
-
-            if ((this.config.role & 0x2) == 0x2)
-            {
-                this.chkRedundancy.IsChecked = true;
+                this.chkMain.IsChecked = (this.config.role & 0x1) == 0x1;
+                this.chkRedundancy.IsChecked = (this.config.role & 0x2) == 0x2;
             }
 
             txtAverageCount.Text = this.config.aveCount.ToString();
@@ -256,6 +250,7 @@ namespace TorteLin.UI
             if (this.chkMain.IsChecked.Value == false && this.chkRedundancy.IsChecked.Value == false)
             {
                 BKA.Common.Logger.Logger.Instance.Warning("필수 입력값이 비어있습니다!");
+                return;
             }
 
             if (txtDutName.Text == string.Empty || txtAverageCount.Text == string.Empty || txtDelay.Text == string.Empty || txtCalCount.Text == string.Empty ||
@@ -263,6 +258,7 @@ namespace TorteLin.UI
                 cmbCommPort.SelectedIndex < 0 || cmbResourceName.SelectedIndex < 0)
             {
                 BKA.Common.Logger.Logger.Instance.Warning("필수 입력값이 비어있습니다!");
+                return;
             }
 
             _ = Int32.TryParse(this.txtAverageCount.Text, out int aveCount);
@@ -519,7 +515,7 @@ namespace TorteLin.UI
 
         private void txtTarget_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
-            if (!System.Text.RegularExpressions.Regex.IsMatch(e.Text, "^[0-9.]$"))
+            if (!System.Text.RegularExpressions.Regex.IsMatch(e.Text, "^[0-9.-]$"))
             {
                 e.Handled = true;
             }
@@ -550,7 +546,7 @@ namespace TorteLin.UI
             }
             else
             {
-                if( !string.IsNullOrEmpty(textBox.Text) )
+                if( !string.IsNullOrEmpty(textBox.Text) && textBox.Text != "-" )
                 {
                     textBox.Text = "";
                 }
