@@ -191,9 +191,9 @@ namespace TorteLin
                 mainWindow.EnableStartButton(true);
                 return;
             }
-            bool bRoleMainPass = true;
+            bool bRolePass = true;
             bool isAdjusted = false;
-            string[] sRole = { "S21", "S31", "S41" };
+            string[] sParameters = { "S21", "S31", "S41" };
 
             double[][] measuredMainPhase = new double[3][];
             for (int i = 0; i < measuredMainPhase.Length; i++)
@@ -210,7 +210,7 @@ namespace TorteLin
 
                 for (int retry = 0; retry <= calibrationCount; retry++)
                 {
-                    bRoleMainPass = true;
+                    bRolePass = true;
                     isAdjusted = false;
                     for (int path = 0; path < 3; path++)
                     {
@@ -223,17 +223,17 @@ namespace TorteLin
                         }
                         PauseEvent.WaitOne(Timeout.Infinite);
                         Logger.Instance.Step(string.Format("Calibrating Main Path{0}... ", path + 1));
-                        e5071C.SetSParameters(sRole[path]);
+                        e5071C.SetSParameters(sParameters[path]);
                         bool isAdjustedInPath = false;
                         bool measureOnly = false;
                         if (retry == calibrationCount) measureOnly = true;
-                        bRoleMainPass &= this.MeasureAllFrequency(sRole[path], role, ref mainCalTable, ref measuredMainPhase[path], delay, aveCount, measureOnly, ref isAdjustedInPath);
+                        bRolePass &= this.MeasureAllFrequency(sParameters[path], role, ref mainCalTable, ref measuredMainPhase[path], delay, aveCount, measureOnly, ref isAdjustedInPath);
                         isAdjusted = isAdjusted | isAdjustedInPath;
 
                         mainWindow.reportPanel.UpdateMainMeasured(mainCalTable, measuredMainPhase[path], path);
                     }
 
-                    if (bRoleMainPass && !isAdjusted)
+                    if (bRolePass && !isAdjusted)
                         break;
 
                     if (StopEvent.WaitOne(0))
@@ -247,7 +247,7 @@ namespace TorteLin
                     PauseEvent.WaitOne(Timeout.Infinite);
                 }
 
-                if (bRoleMainPass)
+                if (bRolePass)
                 {
                     Logger.Instance.Step("Main calibration: All paths passed.");
                     mainWindow.reportPanel.SetMainTitle("passed");
@@ -275,7 +275,7 @@ namespace TorteLin
                 mainWindow.reportPanel.AddRedundancyFrequency(frequencyList);
                 for (int retry = 0; retry <= calibrationCount; retry++)
                 {
-                    bRoleMainPass = true;
+                    bRolePass = true;
                     isAdjusted = false;
                     for (int path = 0; path < 3; path++)
                     {
@@ -290,18 +290,18 @@ namespace TorteLin
                         PauseEvent.WaitOne(Timeout.Infinite);
 
                         Logger.Instance.Step(string.Format("Calibrating Redundancy Path{0}... ", path + 1));
-                        e5071C.SetSParameters(sRole[path]);
+                        e5071C.SetSParameters(sParameters[path]);
 
                         bool isAdjustedInPath = false;
                         bool measureOnly = false;
                         if (retry == calibrationCount) measureOnly = true;
-                        bRoleMainPass &= this.MeasureAllFrequency(sRole[path], role, ref redundancyCalTable, ref measuredRedunPhase[path], delay, aveCount, measureOnly, ref isAdjustedInPath);
+                        bRolePass &= this.MeasureAllFrequency(sParameters[path], role, ref redundancyCalTable, ref measuredRedunPhase[path], delay, aveCount, measureOnly, ref isAdjustedInPath);
                         isAdjusted = isAdjusted | isAdjustedInPath;
 
                         mainWindow.reportPanel.UpdateRedundancyMeasured(redundancyCalTable, measuredRedunPhase[path], path);
                     }
 
-                    if (bRoleMainPass && !isAdjusted)
+                    if (bRolePass && !isAdjusted)
                     {
                         break;
                     }
@@ -317,7 +317,7 @@ namespace TorteLin
                     PauseEvent.WaitOne(Timeout.Infinite);
                 }
 
-                if (bRoleMainPass)
+                if (bRolePass)
                 {
                     mainWindow.reportPanel.SetRedundancyTitle("passed");
                     Logger.Instance.Step("Redundancy calibration: All paths passed.");
@@ -352,12 +352,12 @@ namespace TorteLin
                 stablefrequencyPhase[i] = false;
 
             int nLoopUntilCalibration = 0;
-            int NowLoopCount = 5;
+            int loopCount = 5;
 
             if (measureOnly)
-                NowLoopCount = 1;
+                loopCount = 1;
 
-            for (int loop = 0; loop < NowLoopCount; loop++)
+            for (int loop = 0; loop < loopCount; loop++)
             {
                 string resultString = "";
                 isFreqAllPassed = true;
@@ -487,7 +487,7 @@ namespace TorteLin
                 return;
             }
 
-            string[] sRole = { "S21", "S31", "S41" };
+            string[] sParameters = { "S21", "S31", "S41" };
             if ((selectedRole & Role.Main) == Role.Main)
             {
                 short role = 0;
@@ -503,7 +503,7 @@ namespace TorteLin
                 }
                 for (int path = 0; path < 3; path++)
                 {
-                    e5071C.SetSParameters(sRole[path]);
+                    e5071C.SetSParameters(sParameters[path]);
                     for (short freq = 1; freq <= points; freq++)
                     {
                         WriteControlPacket(freq, role, 3);
@@ -544,7 +544,7 @@ namespace TorteLin
                 }
                 for (int path = 0; path < 3; path++)
                 {
-                    e5071C.SetSParameters(sRole[path]);
+                    e5071C.SetSParameters(sParameters[path]);
                     for (short freq = 1; freq <= points; freq++)
                     {
                         WriteControlPacket(freq, role, 3);
@@ -611,7 +611,7 @@ namespace TorteLin
             Logger.Instance.Info("e5071C.GetFrequencyList");
 
 
-            string[] sRole = { "S21", "S31", "S41" };
+            string[] sParameters = { "S21", "S31", "S41" };
             if ((role & Role.Main) == Role.Main)
             {
                 for (int path = 0; path < 3; path++)
@@ -702,8 +702,8 @@ namespace TorteLin
 
             byte[] buffRcv = new byte[100];
 
-            var algo = dutControl.Receive(buffRcv, 87);
-            if (algo > 0)
+            var received_count = dutControl.Receive(buffRcv, 87);
+            if (received_count > 0)
             {
                 return true;
             }
