@@ -66,8 +66,6 @@ namespace TorteLin
 
         public void DutPowerOn(string dutPort, short powerMode)
         {
-            PacketBuilder packetBuilder = new PacketBuilder();
-
             short port = 1;
             short delay = 0;
             string error = string.Empty;
@@ -101,7 +99,7 @@ namespace TorteLin
                     var i = 0;
                     for (var j = 8; j < 58; j++)
                     {
-                        mainCalTable[i] = (short)strReceived[j];
+                        mainCalTable[i] = strReceived[j];
                         i++;
                     }
 
@@ -122,7 +120,7 @@ namespace TorteLin
                     var i = 0;
                     for (var j = 8; j < 58; j++)
                     {
-                        redundancyCalTable[i] = (short)strReceived[j];
+                        redundancyCalTable[i] = strReceived[j];
                         i++;
                     }
 
@@ -171,8 +169,6 @@ namespace TorteLin
                 return;
             }
             Logger.Instance.Info(DUTPort + " connected.");
-
-            PacketBuilder packetBuilder = new PacketBuilder();
 
             if (!e5071C.Connect(naResourceName, 1000, DEBUG))
             {
@@ -467,8 +463,6 @@ namespace TorteLin
                 return;
             }
 
-            PacketBuilder packetBuilder = new PacketBuilder();
-
             if (!e5071C.Connect(naResourceName, 1000, false))
             {
                 mainWindow.EnableStartButton(true);
@@ -497,7 +491,7 @@ namespace TorteLin
                     var j = 0;
                     for (var i = 8; i < 58; i++)
                     {
-                        mainCalTable[j] = (short)strReceived[i];
+                        mainCalTable[j] = strReceived[i];
                         j++;
                     }
                 }
@@ -538,7 +532,7 @@ namespace TorteLin
                     var j = 0;
                     for (var i = 8; i < 58; i++)
                     {
-                        redundancyCalTable[j] = (short)strReceived[i];
+                        redundancyCalTable[j] = strReceived[i];
                         j++;
                     }
                 }
@@ -688,8 +682,6 @@ namespace TorteLin
 
         public bool WriteControlPacket(short freq, short channel, short powerMode)
         {
-            string error = string.Empty;
-
             if (StopEvent.WaitOne(0))
                 return false;
 
@@ -712,8 +704,6 @@ namespace TorteLin
         }
         public void WritePhasePacket(short role, short[] phase_values)
         {
-            string error = string.Empty;
-
             if (StopEvent.WaitOne(0))
                 return;
 
@@ -739,8 +729,6 @@ namespace TorteLin
 
         public byte[] ReadPhasePacket(short channel)
         {
-            string error = string.Empty;
-
             if (StopEvent.WaitOne(0))
                 return null;
 
@@ -805,9 +793,8 @@ namespace TorteLin
             {
                 // copy the template file
                 string templatePath = Environment.CurrentDirectory + @"\Template\Template_LSAM.xls";
-                string dstFilePath = outputPath;
                 Directory.CreateDirectory(Environment.CurrentDirectory + @"\Output");
-                File.Copy(templatePath, dstFilePath, true);
+                File.Copy(templatePath, outputPath, true);
             }
 
             _Workbook xlWorkbook = null;

@@ -44,7 +44,6 @@ namespace TorteLin
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             Version ver = Assembly.GetExecutingAssembly().GetName().Version;
-            string exeName = System.Windows.Application.ResourceAssembly.ManifestModule.Name;
             this.titleLabel.Content = " L-SAM Automation   ver " + ver.ToString();
 
             Logger.Instance.Trace($"--- L-SAM Automation {ver.ToString()} 프로그램을 시작합니다 ---");
@@ -69,7 +68,6 @@ namespace TorteLin
 
         private void btnConnectDUT_Click(object sender, RoutedEventArgs e)
         {
-            string recvStr = string.Empty;
         }
 
         private void btnWriteControl_Click(object sender, RoutedEventArgs e)

@@ -164,8 +164,6 @@ namespace TorteLin
                     return false;
                 }
                 cnt++;
-
-                String.Format("read delay count : {0}", cnt);
             }
 
             BKA.Common.Logger.Logger.Instance.Debug(" >> " + recv);    // string, 수신 완료된 데이터

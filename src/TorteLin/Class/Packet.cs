@@ -32,7 +32,6 @@ namespace TorteLin
             Array.Clear(packet, 0, 80);
 
             StringBuilder log = new StringBuilder();
-            StringBuilder logstr = new StringBuilder();
 
             packet[0] = 0x7E;               // stx
             packet[1] = 0xF0;               // command
@@ -69,7 +68,6 @@ namespace TorteLin
             packet[78] = checksum;   // chksum XOR
             packet[79] = 0xFE;       // ETX
 
-            log = new StringBuilder();
             for (int i = 0; i < 22; i++)
             {
                 log = log.Append($"{packet[i]:X2} ");
@@ -89,7 +87,6 @@ namespace TorteLin
         {
             List<byte> packet = new List<byte>();
             StringBuilder log = new StringBuilder();
-            StringBuilder logstr = new StringBuilder();
 
             packet.Add(0x7E);     // STX
             packet.Add(0xE1);     // command
@@ -111,7 +108,6 @@ namespace TorteLin
             packet.Add(checksum);
             packet.Add(0xFE); // ETX
 
-            log = new StringBuilder();
             for (int i = 0; i < packet.Count; i++)
             {
                 log = log.Append($"{packet[i]:X2} ");

@@ -276,7 +276,6 @@ namespace TorteLin.UI
                 margin = 0.5;
             }
 
-            string dutName = this.txtDutName.Text;
             this.mainProc.MeasurePhase(this.cmbResourceName.Text, this.cmbCommPort.Text, role, aveCount, delay);
         }
 
