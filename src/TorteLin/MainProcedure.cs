@@ -66,15 +66,15 @@ namespace TorteLin
 
         public void DutPowerOn(string dutPort, short powerMode)
         {
-            short port = 1;
-            short delay = 0;
+            short freq = 1;
+            short channel = 0;
             string error = string.Empty;
 
             PauseEvent.Set();
             StopEvent.Reset();
 
             dutControl.Connect(dutPort, DUTBaudrate, ref error);
-            if (!this.WriteControlPacket(port, delay, powerMode))
+            if (!this.WriteControlPacket(freq, channel, powerMode))
             {
                 Logger.Instance.Error("Failed to write Control packet!");
             }

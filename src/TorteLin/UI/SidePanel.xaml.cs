@@ -487,7 +487,7 @@ namespace TorteLin.UI
         private void btnTest_Click(object sender, RoutedEventArgs e)
         {
             double[][] phases = new double[3][];
-            double[] delays = new double[50];
+            double[] frequencies = new double[50];
             for( int i = 0; i < 3; i++)
             {
                 phases[i] = new double[50];
@@ -509,7 +509,7 @@ namespace TorteLin.UI
             RangeToBrushConverter converter2 = new RangeToBrushConverter() { Limit = 12 };
             this.mainWindow.reportPanel.Resources["RangeToBrushConverter"] = converter2;
             
-            this.mainWindow.reportPanel.AddMainReport(delays, null, phases);
+            this.mainWindow.reportPanel.AddMainReport(frequencies, null, phases);
         }
 
         private void txtTarget_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
